@@ -1,0 +1,334 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Text;
+using System.Linq;
+using System.Windows.Forms;
+using System.Security.Cryptography;
+using System.ComponentModel;
+using System.Collections.Generic;
+using System.Diagnostics;
+
+namespace PatchDownloader
+{
+    public partial class fPatchDownloader : Form
+    {
+        private string _patchListURL = "http://patch.cdn.gamigo.com/fous/gdp/PatchHive.txt";
+
+        public fPatchDownloader()
+        {
+            InitializeComponent();
+        }
+
+        private void bDownload_Click(object sender, EventArgs e)
+        {
+            var bg = new BackgroundWorker();
+            bg.WorkerReportsProgress = true;
+            bg.DoWork += DownloadPatches;
+            bg.ProgressChanged += (doWorkSender, doWorkEventArgs) =>
+            {
+                if (doWorkEventArgs.UserState != null)
+                {
+                    if (doWorkEventArgs.UserState is string)
+                    {
+                        lStatus.Text = (string)doWorkEventArgs.UserState;
+                    }
+                    pbDownloading.Value = doWorkEventArgs.ProgressPercentage;
+                }
+            };
+            bg.RunWorkerAsync();
+        }
+
+        private void tbDownloadDirectory_Click(object sender, EventArgs e)
+        {
+            ChooseDownloadDirectory();
+        }
+
+        private void bChooseDownloadDirectory_Click(object sender, EventArgs e)
+        {
+            ChooseDownloadDirectory();
+        }
+
+        private void bExtractAll_Click(object sender, EventArgs e)
+        {
+            var bg = new BackgroundWorker();
+            bg.WorkerReportsProgress = true;
+            bg.DoWork += ExtractAllPatches;
+            bg.ProgressChanged += (doWorkSender, doWorkEventArgs) =>
+            {
+                if (doWorkEventArgs.UserState != null)
+                {
+                    if (doWorkEventArgs.UserState is string)
+                    {
+                        lStatus.Text = (string)doWorkEventArgs.UserState;
+                    }
+                    pbDownloading.Value = doWorkEventArgs.ProgressPercentage;
+                }
+            };
+            bg.RunWorkerAsync();
+        }
+
+        private void bCopyBins_Click(object sender, EventArgs e)
+        {
+            CopyBins();
+        }
+
+        private void bCheckPDB_Click(object sender, EventArgs e)
+        {
+            CheckPDB();
+        }
+
+        private void DownloadPatches(object sender, DoWorkEventArgs args)
+        {
+            BackgroundWorker worker = (BackgroundWorker)sender;
+            using (WebClient wc = new WebClient())
+            {
+                Version minVersion = new Version();
+                if (tbMinVersion.Text.Length > 0)
+                {
+                    minVersion = new Version(tbMinVersion.Text);
+                }
+
+                string downloadRoot = null;
+                List<string> downloadList = new List<string>();
+
+                string patchListData = wc.DownloadString(_patchListURL);
+                var patchLines = patchListData.Split(new char[] { '\r', '\n' });
+
+                foreach (string patch in patchLines)
+                {
+                    if (patch.StartsWith("#ROOT"))
+                    {
+                        var parts = patch.Split(new char[] { '\t' });
+                        if (parts.Length > 1)
+                        {
+                            downloadRoot = parts[1];
+                        }
+                    }
+                    else if (patch.StartsWith("#PATCH"))
+                    {
+                        var parts = patch.Split(new char[] { '\t' });
+                        if (parts.Length > 2)
+                        {
+                            Version patchVersion = new Version(parts[1]);
+                            if (patchVersion.CompareTo(minVersion) > 0)
+                            {
+                                downloadList.Add(parts[2]);
+                            }
+                        }
+                    }
+                }
+
+                if (downloadRoot == null)
+                {
+                    worker.ReportProgress(0, "Failed to download patches");
+                    return;
+                }
+
+                if (downloadList.Count == 0)
+                {
+                    worker.ReportProgress(100, "No patches to download");
+                    return;
+                }
+
+                worker.ReportProgress(0, "Starting downloads...");
+                for (int i = 0; i < downloadList.Count; i++)
+                {
+                    try
+                    {
+                        var targetFile = $"{tbDownloadDirectory.Text}\\{downloadList[i]}";
+                        if (IsInsideDirectory(tbDownloadDirectory.Text, targetFile))
+                        {
+                            wc.DownloadFile($"{downloadRoot}//{downloadList[i]}", targetFile);
+                        }
+                    }
+                    catch { }
+                    worker.ReportProgress((int)(((double)i / (double)downloadList.Count) * 100), $"Downloading Patch {i}/{downloadList.Count}");
+                }
+                worker.ReportProgress(100, "Finished");
+            }
+        }
+
+        private static bool IsInsideDirectory(string baseDir, string path)
+        {
+            var root = Path.GetFullPath(baseDir + Path.DirectorySeparatorChar);
+            if (!root.EndsWith(Path.DirectorySeparatorChar.ToString(), StringComparison.Ordinal))
+            {
+                root += Path.DirectorySeparatorChar;
+            }
+            return Path.GetFullPath(path).StartsWith(root, StringComparison.OrdinalIgnoreCase);
+        }
+
+        private void ChooseDownloadDirectory()
+        {
+            var dialogResult = new System.Windows.Forms.FolderBrowserDialog();
+            if (dialogResult.ShowDialog() == DialogResult.OK)
+            {
+                tbDownloadDirectory.Text = dialogResult.SelectedPath;
+                this.bDownload.Enabled = true;
+            }
+        }
+
+        private void ExtractAllPatches(object sender, DoWorkEventArgs args)
+        {
+            BackgroundWorker worker = (BackgroundWorker)sender;
+            var gdpFiles = Directory.GetFiles(tbDownloadDirectory.Text, "*.gdp", SearchOption.TopDirectoryOnly);
+            for (int i = 0; i < gdpFiles.Length; i++)
+            {
+                worker.ReportProgress((int)(((double)i / (double)gdpFiles.Length) * 100), gdpFiles[i]);
+                var outputDir = $"{gdpFiles[i]}";
+                if (outputDir.EndsWith(".gdp", StringComparison.Ordinal))
+                {
+                    outputDir = outputDir.Substring(0, outputDir.Length - ".gdp".Length);
+                }
+                using (FileStream fs = new FileStream(gdpFiles[i], FileMode.Open))
+                {
+                    using (BinaryReader reader = new BinaryReader(fs))
+                    {
+                        var magic = reader.ReadBytes(3);
+                        if (Encoding.ASCII.GetString(magic) == "GDP")
+                        {
+                            var header = reader.ReadBytes(5);
+                            var desc = reader.ReadBytes(260);
+                            var desc2 = Encoding.ASCII.GetString(desc.Where(x => x > 0).ToArray());
+                            var unk1 = reader.ReadUInt32();
+                            var headerCnt = reader.ReadUInt32();
+                            var unk2 = reader.ReadBytes(40);
+
+                            var headers = new Dictionary<int, GDPFile>();
+                            for (int header_idx = 0; header_idx < (long)headerCnt; header_idx++)
+                            {
+                                var type = reader.ReadInt64();
+                                if (type != 2)
+                                {
+                                    continue;
+                                }
+                                var headerStruct = new GDPFile();
+                                headerStruct.Type = type;
+                                headerStruct.ApplyLocation = Encoding.ASCII.GetString(reader.ReadBytes(264).Where(x => x > 0).ToArray());
+                                headerStruct.Position = reader.ReadInt64();
+                                headerStruct.DataLengthA = reader.ReadInt64();
+                                headerStruct.DataLengthB = reader.ReadInt64();
+                                headerStruct.Unk1 = reader.ReadBytes(20);
+                                headers.Add(header_idx, headerStruct);
+
+                                var readerPos = reader.BaseStream.Position;
+                                reader.BaseStream.Position = headers[header_idx].Position;
+
+                                var extension = Path.GetExtension(headers[header_idx].ApplyLocation);
+                                if (extension != String.Empty && IsInsideDirectory(outputDir, outputDir + headers[header_idx].ApplyLocation))
+                                {
+                                    var directory = Path.GetDirectoryName(headers[header_idx].ApplyLocation);
+                                    if (!Directory.Exists(outputDir + directory)) Directory.CreateDirectory(outputDir + directory);
+                                    using (BinaryWriter writer = new BinaryWriter(File.Create(outputDir + headers[header_idx].ApplyLocation)))
+                                    {
+                                        long length = headers[header_idx].DataLengthA;
+                                        while (length > 0)
+                                        {
+                                            if (length > Int32.MaxValue)
+                                            {
+                                                writer.Write(reader.ReadBytes(Int32.MaxValue));
+                                                length -= Int32.MaxValue;
+                                            }
+                                            else
+                                            {
+                                                writer.Write(reader.ReadBytes((int)length));
+                                                length = 0;
+                                            }
+                                        }
+                                    }
+                                }
+                                reader.BaseStream.Position = readerPos;
+                            }
+                        }
+                        else
+                        {
+                            MessageBox.Show($"The file {gdpFiles[i]} isn't a GDP file");
+                        }
+                    }
+                }
+            }
+            MessageBox.Show("Done extracting all GDPs");
+        }
+
+        private void CopyBins()
+        {
+            var patchDirectories = Directory.GetDirectories(tbDownloadDirectory.Text, "*", SearchOption.TopDirectoryOnly);
+            if (!Directory.Exists($"{tbDownloadDirectory.Text}\\Bins"))
+            {
+                Directory.CreateDirectory($"{tbDownloadDirectory.Text}\\Bins");
+            }
+            if (patchDirectories.Length > 0)
+            {
+                foreach (var dir in patchDirectories)
+                {
+                    var info = new DirectoryInfo(dir);
+                    if (File.Exists($"{dir}\\Fiesta.bin"))
+                    {
+                        File.Copy($"{dir}\\Fiesta.bin", $"{tbDownloadDirectory.Text}\\Bins\\Fiesta.{info.Name}.bin");
+                    }
+                }
+            }
+        }
+
+        private void CheckPDB()
+        {
+            var dir = $"{tbDownloadDirectory.Text}\\Bins";
+
+            if (Directory.Exists(dir) &&
+                File.Exists($"{dir}\\ChkMatch.exe"))
+            {
+                var bins = Directory.GetFiles(dir, "*.bin", SearchOption.TopDirectoryOnly);
+                if (bins.Length > 0)
+                {
+                    using (StreamWriter fs = File.AppendText($"{dir}\\Log.txt"))
+                    {
+                        foreach (var bin in bins)
+                        {
+                            var binInfo = new FileInfo(bin);
+                            var p = new Process();
+                            p.StartInfo.WorkingDirectory = dir;
+                            p.StartInfo.FileName = $"{dir}\\ChkMatch.exe";
+                            p.StartInfo.Arguments = $"-c \"{binInfo.Name}\" Fiesta.pdb";
+                            p.StartInfo.UseShellExecute = false;
+                            p.StartInfo.RedirectStandardOutput = true;
+                            p.Start();
+                            var data = p.StandardOutput.ReadToEnd();
+                            p.WaitForExit();
+
+                            fs.WriteLine($"Output for {binInfo.Name}");
+                            fs.WriteLine(data);
+                            fs.WriteLine();
+                        }
+                    }
+                }
+            }
+        }
+
+        private void cbLocale_SelectedValueChanged(object sender, EventArgs e)
+        {
+            switch (cbLocale.Text)
+            {
+                case "US":
+                    _patchListURL = "http://patch.cdn.gamigo.com/fous/gdp/PatchHive.txt";
+                    break;
+                case "DE":
+                case "EN":
+                case "FR":
+                case "ES":
+                    _patchListURL = $"http://patch.cdn.gamigo.com/fo/{cbLocale.Text.ToLower()}/PatchHive.txt?";
+                    break;
+            }
+        }
+
+        private class GDPFile
+        {
+            public long Type;
+            public string ApplyLocation;
+            public long Position;
+            public long DataLengthA;
+            public long DataLengthB;
+            public byte[] Unk1;
+        }
+    }
+}
