@@ -72,6 +72,7 @@ namespace PatchDownloader
             this.tbDownloadDirectory.Name = "tbDownloadDirectory";
             this.tbDownloadDirectory.Size = new System.Drawing.Size(379, 20);
             this.tbDownloadDirectory.TabIndex = 2;
+            this.tbDownloadDirectory.Click += new System.EventHandler(this.tbDownloadDirectory_Click);
             // 
             // tbMinVersion
             // 
