@@ -36,7 +36,11 @@ namespace PatchDownloader
                     pbDownloading.Value = doWorkEventArgs.ProgressPercentage;
                 }
             };
-            bg.RunWorkerAsync();
+            bg.RunWorkerCompleted += (doWorkSender, doWorkEventArgs) =>
+            {
+                if (doWorkEventArgs.Error != null) lStatus.Text = doWorkEventArgs.Error.Message;
+            };
+            bg.RunWorkerAsync(new[] { tbMinVersion.Text, tbDownloadDirectory.Text });
         }
 
         private void tbDownloadDirectory_Click(object sender, EventArgs e)
@@ -65,7 +69,11 @@ namespace PatchDownloader
                     pbDownloading.Value = doWorkEventArgs.ProgressPercentage;
                 }
             };
-            bg.RunWorkerAsync();
+            bg.RunWorkerCompleted += (doWorkSender, doWorkEventArgs) =>
+            {
+                if (doWorkEventArgs.Error != null) lStatus.Text = doWorkEventArgs.Error.Message;
+            };
+            bg.RunWorkerAsync(tbDownloadDirectory.Text);
         }
 
         private void bCopyBins_Click(object sender, EventArgs e)
@@ -81,12 +89,13 @@ namespace PatchDownloader
         private void DownloadPatches(object sender, DoWorkEventArgs args)
         {
             BackgroundWorker worker = (BackgroundWorker)sender;
+            string minVersionText = ((string[])args.Argument)[0], downloadDirectory = ((string[])args.Argument)[1];
             using (WebClient wc = new WebClient())
             {
                 Version minVersion = new Version();
-                if (tbMinVersion.Text.Length > 0)
+                if (minVersionText.Length > 0)
                 {
-                    minVersion = new Version(tbMinVersion.Text);
+                    minVersion = new Version(minVersionText);
                 }
 
                 string downloadRoot = null;
@@ -132,20 +141,21 @@ namespace PatchDownloader
                 }
 
                 worker.ReportProgress(0, "Starting downloads...");
+                int failed = 0;
                 for (int i = 0; i < downloadList.Count; i++)
                 {
                     try
                     {
-                        var targetFile = $"{tbDownloadDirectory.Text}\\{downloadList[i]}";
-                        if (IsInsideDirectory(tbDownloadDirectory.Text, targetFile))
+                        var targetFile = $"{downloadDirectory}\\{downloadList[i]}";
+                        if (IsInsideDirectory(downloadDirectory, targetFile))
                         {
                             wc.DownloadFile($"{downloadRoot}//{downloadList[i]}", targetFile);
                         }
                     }
-                    catch { }
+                    catch { failed++; }
                     worker.ReportProgress((int)(((double)i / (double)downloadList.Count) * 100), $"Downloading Patch {i}/{downloadList.Count}");
                 }
-                worker.ReportProgress(100, "Finished");
+                worker.ReportProgress(100, failed == 0 ? "Finished" : $"Failed to download {failed}/{downloadList.Count} patches");
             }
         }
 
@@ -172,7 +182,7 @@ namespace PatchDownloader
         private void ExtractAllPatches(object sender, DoWorkEventArgs args)
         {
             BackgroundWorker worker = (BackgroundWorker)sender;
-            var gdpFiles = Directory.GetFiles(tbDownloadDirectory.Text, "*.gdp", SearchOption.TopDirectoryOnly);
+            var gdpFiles = Directory.GetFiles((string)args.Argument, "*.gdp", SearchOption.TopDirectoryOnly);
             for (int i = 0; i < gdpFiles.Length; i++)
             {
                 worker.ReportProgress((int)(((double)i / (double)gdpFiles.Length) * 100), gdpFiles[i]);
@@ -201,6 +211,7 @@ namespace PatchDownloader
                                 var type = reader.ReadInt64();
                                 if (type != 2)
                                 {
+                                    reader.BaseStream.Position += 264 + 8 * 3 + 20;
                                     continue;
                                 }
                                 var headerStruct = new GDPFile();
@@ -265,7 +276,7 @@ namespace PatchDownloader
                     var info = new DirectoryInfo(dir);
                     if (File.Exists($"{dir}\\Fiesta.bin"))
                     {
-                        File.Copy($"{dir}\\Fiesta.bin", $"{tbDownloadDirectory.Text}\\Bins\\Fiesta.{info.Name}.bin");
+                        File.Copy($"{dir}\\Fiesta.bin", $"{tbDownloadDirectory.Text}\\Bins\\Fiesta.{info.Name}.bin", true);
                     }
                 }
             }
@@ -295,6 +306,7 @@ namespace PatchDownloader
                             p.Start();
                             var data = p.StandardOutput.ReadToEnd();
                             p.WaitForExit();
+                            p.Dispose();
 
                             fs.WriteLine($"Output for {binInfo.Name}");
                             fs.WriteLine(data);

@@ -57,7 +57,7 @@ namespace PatchDownloader.Tests
         public void ExtractAll_UnpacksEachGdpIntoItsFolder_AndNamesAFileThatIsNotOne()
         {
             WriteGdp(Path.Combine(_folder, "1.0.1.gdp"),
-                ("\\Fiesta.bin", "client"), ("\\ressystem\\ItemInfo.shn", "items"), ("\\readme", "no extension"));
+                ("\\ressystem", null), ("\\Fiesta.bin", "client"), ("\\ressystem\\ItemInfo.shn", "items"), ("\\readme", "no extension"));
             File.WriteAllText(Path.Combine(_folder, "bad.gdp"), "not an archive");
 
             Click("bExtractAll");
@@ -67,15 +67,23 @@ namespace PatchDownloader.Tests
             Assert.Equal("client", File.ReadAllText(Path.Combine(_folder, "1.0.1", "Fiesta.bin")));
             Assert.Equal("items", File.ReadAllText(Path.Combine(_folder, "1.0.1", "ressystem", "ItemInfo.shn")));
             Assert.False(File.Exists(Path.Combine(_folder, "1.0.1", "readme")));
+
+            var missing = Path.Combine(_folder, "missing");
+            _form.Controls["tbDownloadDirectory"].Text = missing;
+            Click("bExtractAll");
+            var expected = Record.Exception(() => Directory.GetFiles(missing)).Message;
+            Pump(() => _form.Controls["lStatus"].Text == expected);
         }
 
         [Fact]
         public void CopyBins_CopiesEachPatchFoldersBinary_AndPassesOverFoldersWithout()
         {
             Directory.CreateDirectory(Path.Combine(_folder, "1.0.1"));
-            File.WriteAllText(Path.Combine(_folder, "1.0.1", "Fiesta.bin"), "client 1.0.1");
+            File.WriteAllText(Path.Combine(_folder, "1.0.1", "Fiesta.bin"), "older");
             Directory.CreateDirectory(Path.Combine(_folder, "1.0.2"));
 
+            Click("bCopyBins");
+            File.WriteAllText(Path.Combine(_folder, "1.0.1", "Fiesta.bin"), "client 1.0.1");
             Click("bCopyBins");
 
             var bins = Path.Combine(_folder, "Bins");
@@ -127,7 +135,7 @@ namespace PatchDownloader.Tests
         }
 
         [Fact]
-        public void Download_StopsWhenTheListHasNoRoot_OrNoPatchNewerThanMinVersion()
+        public void Download_StopsWhenTheListHasNoRoot_OrNoPatchNewerThanMinVersion_AndTellsOfFailures()
         {
             using (var server = new PatchServer())
             {
@@ -139,6 +147,15 @@ namespace PatchDownloader.Tests
                 _form.Controls["tbMinVersion"].Text = "1.0.1";
                 Click("bDownload");
                 Pump(() => _form.Controls["lStatus"].Text == "No patches to download");
+
+                _form.Controls["tbMinVersion"].Text = "";
+                Click("bDownload");
+                Pump(() => _form.Controls["lStatus"].Text == "Failed to download 1/1 patches");
+
+                _form.Controls["tbMinVersion"].Text = "one";
+                Click("bDownload");
+                var expected = Record.Exception(() => new Version("one")).Message;
+                Pump(() => _form.Controls["lStatus"].Text == expected);
 
                 Assert.Empty(Directory.GetFiles(_folder));
             }
@@ -215,7 +232,8 @@ namespace PatchDownloader.Tests
             return messages.ToArray();
         }
 
-        // Writes an archive in the layout that the reader reads: header, a table of type-2 entries, then their data.
+        // Writes an archive in the layout that the reader reads: header, a table of entries (type 2 a file, type 1
+        // for no data), then the files' data.
         private static void WriteGdp(string path, params (string Name, string Data)[] entries)
         {
             using (var writer = new BinaryWriter(File.Create(path)))
@@ -230,17 +248,17 @@ namespace PatchDownloader.Tests
                 {
                     var name = new byte[264];
                     Encoding.ASCII.GetBytes(entry.Name, 0, entry.Name.Length, name, 0);
-                    writer.Write(2L);
+                    writer.Write(entry.Data == null ? 1L : 2L);
                     writer.Write(name);
                     writer.Write(position);
-                    writer.Write((long)entry.Data.Length);
-                    writer.Write((long)entry.Data.Length);
+                    writer.Write((long)(entry.Data?.Length ?? 0));
+                    writer.Write((long)(entry.Data?.Length ?? 0));
                     writer.Write(new byte[20]);
-                    position += entry.Data.Length;
+                    position += entry.Data?.Length ?? 0;
                 }
                 foreach (var entry in entries)
                 {
-                    writer.Write(Encoding.ASCII.GetBytes(entry.Data));
+                    writer.Write(Encoding.ASCII.GetBytes(entry.Data ?? ""));
                 }
             }
         }
