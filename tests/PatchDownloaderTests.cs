@@ -248,13 +248,14 @@ namespace PatchDownloader.Tests
                 {
                     var name = new byte[264];
                     Encoding.ASCII.GetBytes(entry.Name, 0, entry.Name.Length, name, 0);
+                    long length = entry.Data?.Length ?? 0;
                     writer.Write(entry.Data == null ? 1L : 2L);
                     writer.Write(name);
                     writer.Write(position);
-                    writer.Write((long)(entry.Data?.Length ?? 0));
-                    writer.Write((long)(entry.Data?.Length ?? 0));
+                    writer.Write(length);
+                    writer.Write(length);
                     writer.Write(new byte[20]);
-                    position += entry.Data?.Length ?? 0;
+                    position += length;
                 }
                 foreach (var entry in entries)
                 {
