@@ -25,20 +25,20 @@ namespace PatchDownloader
             var bg = new BackgroundWorker();
             bg.WorkerReportsProgress = true;
             bg.DoWork += DownloadPatches;
-            bg.ProgressChanged += (doWorkSender, doWorkEventArgs) =>
+            bg.ProgressChanged += (progressSender, progressEventArgs) =>
             {
-                if (doWorkEventArgs.UserState != null)
+                if (progressEventArgs.UserState != null)
                 {
-                    if (doWorkEventArgs.UserState is string)
+                    if (progressEventArgs.UserState is string)
                     {
-                        lStatus.Text = (string)doWorkEventArgs.UserState;
+                        lStatus.Text = (string)progressEventArgs.UserState;
                     }
-                    pbDownloading.Value = doWorkEventArgs.ProgressPercentage;
+                    pbDownloading.Value = progressEventArgs.ProgressPercentage;
                 }
             };
-            bg.RunWorkerCompleted += (doWorkSender, doWorkEventArgs) =>
+            bg.RunWorkerCompleted += (completedSender, completedEventArgs) =>
             {
-                if (doWorkEventArgs.Error != null) lStatus.Text = doWorkEventArgs.Error.Message;
+                if (completedEventArgs.Error != null) lStatus.Text = completedEventArgs.Error.Message;
             };
             bg.RunWorkerAsync(new[] { tbMinVersion.Text, tbDownloadDirectory.Text });
         }
@@ -58,20 +58,20 @@ namespace PatchDownloader
             var bg = new BackgroundWorker();
             bg.WorkerReportsProgress = true;
             bg.DoWork += ExtractAllPatches;
-            bg.ProgressChanged += (doWorkSender, doWorkEventArgs) =>
+            bg.ProgressChanged += (progressSender, progressEventArgs) =>
             {
-                if (doWorkEventArgs.UserState != null)
+                if (progressEventArgs.UserState != null)
                 {
-                    if (doWorkEventArgs.UserState is string)
+                    if (progressEventArgs.UserState is string)
                     {
-                        lStatus.Text = (string)doWorkEventArgs.UserState;
+                        lStatus.Text = (string)progressEventArgs.UserState;
                     }
-                    pbDownloading.Value = doWorkEventArgs.ProgressPercentage;
+                    pbDownloading.Value = progressEventArgs.ProgressPercentage;
                 }
             };
-            bg.RunWorkerCompleted += (doWorkSender, doWorkEventArgs) =>
+            bg.RunWorkerCompleted += (completedSender, completedEventArgs) =>
             {
-                if (doWorkEventArgs.Error != null) lStatus.Text = doWorkEventArgs.Error.Message;
+                if (completedEventArgs.Error != null) lStatus.Text = completedEventArgs.Error.Message;
             };
             bg.RunWorkerAsync(tbDownloadDirectory.Text);
         }
@@ -171,10 +171,10 @@ namespace PatchDownloader
 
         private void ChooseDownloadDirectory()
         {
-            var dialogResult = new System.Windows.Forms.FolderBrowserDialog();
-            if (dialogResult.ShowDialog() == DialogResult.OK)
+            var dialog = new FolderBrowserDialog();
+            if (dialog.ShowDialog() == DialogResult.OK)
             {
-                tbDownloadDirectory.Text = dialogResult.SelectedPath;
+                tbDownloadDirectory.Text = dialog.SelectedPath;
                 this.bDownload.Enabled = true;
             }
         }
