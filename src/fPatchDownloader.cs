@@ -153,7 +153,7 @@ namespace PatchDownloader
                         }
                     }
                     catch { failed++; }
-                    worker.ReportProgress((int)(((double)i / (double)downloadList.Count) * 100), $"Downloading Patch {i}/{downloadList.Count}");
+                    worker.ReportProgress((int)((double)i / downloadList.Count * 100), $"Downloading Patch {i}/{downloadList.Count}");
                 }
                 worker.ReportProgress(100, failed == 0 ? "Finished" : $"Failed to download {failed}/{downloadList.Count} patches");
             }
@@ -185,8 +185,8 @@ namespace PatchDownloader
             var gdpFiles = Directory.GetFiles((string)args.Argument, "*.gdp", SearchOption.TopDirectoryOnly);
             for (int i = 0; i < gdpFiles.Length; i++)
             {
-                worker.ReportProgress((int)(((double)i / (double)gdpFiles.Length) * 100), gdpFiles[i]);
-                var outputDir = $"{gdpFiles[i]}";
+                worker.ReportProgress((int)((double)i / gdpFiles.Length * 100), gdpFiles[i]);
+                var outputDir = gdpFiles[i];
                 if (outputDir.EndsWith(".gdp", StringComparison.Ordinal))
                 {
                     outputDir = outputDir.Substring(0, outputDir.Length - ".gdp".Length);
@@ -200,13 +200,11 @@ namespace PatchDownloader
                         {
                             var header = reader.ReadBytes(5);
                             var desc = reader.ReadBytes(260);
-                            var desc2 = Encoding.ASCII.GetString(desc.Where(x => x > 0).ToArray());
                             var unk1 = reader.ReadUInt32();
                             var headerCnt = reader.ReadUInt32();
                             var unk2 = reader.ReadBytes(40);
 
-                            var headers = new Dictionary<int, GDPFile>();
-                            for (int header_idx = 0; header_idx < (long)headerCnt; header_idx++)
+                            for (int header_idx = 0; header_idx < headerCnt; header_idx++)
                             {
                                 var type = reader.ReadInt64();
                                 if (type != 2)
@@ -221,19 +219,18 @@ namespace PatchDownloader
                                 headerStruct.DataLengthA = reader.ReadInt64();
                                 headerStruct.DataLengthB = reader.ReadInt64();
                                 headerStruct.Unk1 = reader.ReadBytes(20);
-                                headers.Add(header_idx, headerStruct);
 
                                 var readerPos = reader.BaseStream.Position;
-                                reader.BaseStream.Position = headers[header_idx].Position;
+                                reader.BaseStream.Position = headerStruct.Position;
 
-                                var extension = Path.GetExtension(headers[header_idx].ApplyLocation);
-                                if (extension != String.Empty && IsInsideDirectory(outputDir, outputDir + headers[header_idx].ApplyLocation))
+                                var extension = Path.GetExtension(headerStruct.ApplyLocation);
+                                if (extension != String.Empty && IsInsideDirectory(outputDir, outputDir + headerStruct.ApplyLocation))
                                 {
-                                    var directory = Path.GetDirectoryName(headers[header_idx].ApplyLocation);
+                                    var directory = Path.GetDirectoryName(headerStruct.ApplyLocation);
                                     if (!Directory.Exists(outputDir + directory)) Directory.CreateDirectory(outputDir + directory);
-                                    using (BinaryWriter writer = new BinaryWriter(File.Create(outputDir + headers[header_idx].ApplyLocation)))
+                                    using (BinaryWriter writer = new BinaryWriter(File.Create(outputDir + headerStruct.ApplyLocation)))
                                     {
-                                        long length = headers[header_idx].DataLengthA;
+                                        long length = headerStruct.DataLengthA;
                                         while (length > 0)
                                         {
                                             if (length > Int32.MaxValue)
