@@ -22,25 +22,7 @@ namespace PatchDownloader
 
         private void bDownload_Click(object sender, EventArgs e)
         {
-            var bg = new BackgroundWorker();
-            bg.WorkerReportsProgress = true;
-            bg.DoWork += DownloadPatches;
-            bg.ProgressChanged += (progressSender, progressEventArgs) =>
-            {
-                if (progressEventArgs.UserState != null)
-                {
-                    if (progressEventArgs.UserState is string)
-                    {
-                        lStatus.Text = (string)progressEventArgs.UserState;
-                    }
-                    pbDownloading.Value = progressEventArgs.ProgressPercentage;
-                }
-            };
-            bg.RunWorkerCompleted += (completedSender, completedEventArgs) =>
-            {
-                if (completedEventArgs.Error != null) lStatus.Text = completedEventArgs.Error.Message;
-            };
-            bg.RunWorkerAsync(new[] { tbMinVersion.Text, tbDownloadDirectory.Text });
+            RunWorker(DownloadPatches, new[] { tbMinVersion.Text, tbDownloadDirectory.Text });
         }
 
         private void tbDownloadDirectory_Click(object sender, EventArgs e)
@@ -55,9 +37,24 @@ namespace PatchDownloader
 
         private void bExtractAll_Click(object sender, EventArgs e)
         {
+            RunWorker(ExtractAllPatches, tbDownloadDirectory.Text);
+        }
+
+        private void bCopyBins_Click(object sender, EventArgs e)
+        {
+            CopyBins();
+        }
+
+        private void bCheckPDB_Click(object sender, EventArgs e)
+        {
+            CheckPDB();
+        }
+
+        private void RunWorker(DoWorkEventHandler work, object argument)
+        {
             var bg = new BackgroundWorker();
             bg.WorkerReportsProgress = true;
-            bg.DoWork += ExtractAllPatches;
+            bg.DoWork += work;
             bg.ProgressChanged += (progressSender, progressEventArgs) =>
             {
                 if (progressEventArgs.UserState != null)
@@ -73,17 +70,7 @@ namespace PatchDownloader
             {
                 if (completedEventArgs.Error != null) lStatus.Text = completedEventArgs.Error.Message;
             };
-            bg.RunWorkerAsync(tbDownloadDirectory.Text);
-        }
-
-        private void bCopyBins_Click(object sender, EventArgs e)
-        {
-            CopyBins();
-        }
-
-        private void bCheckPDB_Click(object sender, EventArgs e)
-        {
-            CheckPDB();
+            bg.RunWorkerAsync(argument);
         }
 
         private void DownloadPatches(object sender, DoWorkEventArgs args)
